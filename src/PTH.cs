@@ -4,8 +4,6 @@ using System.Threading;
 using Microsoft.SPOT;
 using System.IO.Ports;
 using Microsoft.SPOT.Hardware;
-using GHI.Pins;
-using GHI.Hardware;
 
 namespace NXP752
 {

@@ -201,8 +201,7 @@ namespace NXP752
             // Copies sbTemp.Length bytes. This equals the encoded length only while the text is
             // ASCII.
             Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
-            // Sends the whole 1024-byte buffer, so the line is followed by zero padding.
-            consolePort.Write(byteTemp, 0, byteTemp.Length);
+            consolePort.Write(byteTemp, 0, sbTemp.Length);
         }
 
         public static void talktoSEDTRAP()
