@@ -71,6 +71,14 @@ namespace NXP752
         }
         public static void pwrOff()
         {
+            if (SedTrapSelect == 1)
+            {
+                Program.SedTrapPwr1.Write(false);
+            }
+            if (SedTrapSelect == 2)
+            {
+                Program.SedTrapPwr2.Write(false);
+            }
         }
 
         public static void bridgeInit()
@@ -275,17 +283,17 @@ namespace NXP752
         }
 
         /// <summary>
-        /// Advances unit 1 and then unit 2, each with its own timeout. It returns true whatever
-        /// either unit reports, and leaves SedTrapSelect set to 2.
+        /// Advances unit 1 and then unit 2, each with its own timeout. It returns true only if both
+        /// units confirm, and leaves SedTrapSelect set to 2.
         /// </summary>
         public static bool advanceboth(int secs) // returns true if command is echoed back, false if not detected
         {
             SedTrapSelect = 1;
-            advance(secs);
+            bool found1 = advance(secs);
             SedTrapSelect = 2;
-            advance(secs);
+            bool found2 = advance(secs);
 
-            return(true);
+            return(found1 && found2);
         }
 
         /// <summary>

@@ -15,6 +15,29 @@ namespace NXP752.Tests
     /// </summary>
     static class Board
     {
+        private static NetworkStream console;
+
+        /// <summary>
+        /// Opens the console (COM2) on a listener of the tests, once, and drops what it got before.
+        /// </summary>
+        public static NetworkStream OpenConsole()
+        {
+            if (console == null)
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                Environment.SetEnvironmentVariable("COM2", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                Program.OpenConsolePort();
+                console = listener.AcceptTcpClient().GetStream();
+                listener.Stop();
+            }
+            while (console.DataAvailable)
+            {
+                console.ReadByte();
+            }
+            return console;
+        }
+
         public static string Fresh()
         {
             string board = Directory.CreateTempSubdirectory("board").FullName;
