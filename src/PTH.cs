@@ -123,7 +123,7 @@ namespace NXP752
             Program.g400I2C.Config = configP;
             // Set LPS331 Resolution
             byte[] ipSetActive = new byte[] { 0x20, 0x84 };
-            byte[] Reg = new byte[] { 0x10 };
+            byte[] Reg = ipSetResolution;
             if (Program.g400I2C.Execute(new[] { I2CDevice.CreateWriteTransaction(Reg) }, 1000) == 0)
             {
                 sbTemp.Clear();
@@ -172,9 +172,9 @@ namespace NXP752
 
             int PollCount = 0;
             Program.g400I2C.Execute(xActions2Bytes, 1000); // double execution for some odd reason
-            // Re-runs the status read while the transaction still transfers bytes, for at most
-            // 1000 tries about 1 ms apart, so the wait is roughly 1 s at most.
-            for (PollCount = 0; ((Program.g400I2C.Execute(xActions2Bytes, 1000) != 0x0) && (PollCount < 1000)); PollCount++)
+            // Re-runs the status read while it succeeds and CTRL_REG2 still has the one-shot bit
+            // set, for at most 1000 tries about 1 ms apart, so the wait is roughly 1 s at most.
+            for (PollCount = 0; ((Program.g400I2C.Execute(xActions2Bytes, 1000) != 0x0) && ((I2CReturnByte1[0] & 0x01) != 0) && (PollCount < 1000)); PollCount++)
             {
                 Thread.Sleep(1);
             }
@@ -349,8 +349,8 @@ namespace NXP752
             toc = Utility.GetMachineTime();
             timeDiff = toc - tic;
 
-            // Adds days, hours, seconds and milliseconds into one millisecond count.
-            elapsedMilliseconds = timeDiff.Days * 24 * 3600 * 1000 + timeDiff.Hours * 3600 * 1000 + timeDiff.Seconds * 1000 + timeDiff.Milliseconds;
+            // Adds days, hours, minutes, seconds and milliseconds into one millisecond count.
+            elapsedMilliseconds = timeDiff.Days * 24 * 3600 * 1000 + timeDiff.Hours * 3600 * 1000 + timeDiff.Minutes * 60 * 1000 + timeDiff.Seconds * 1000 + timeDiff.Milliseconds;
             sbTemp.Clear();
             sbTemp.Append("Elapsed time (mSec) = ");
             sbTemp.Append(elapsedMilliseconds.ToString());

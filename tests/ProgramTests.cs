@@ -86,5 +86,14 @@ namespace NXP752.Tests
                 instrument.Stop();
             }
         }
+
+        [Fact]
+        public void OpenValveDrivesTheCommandLineLow()
+        {
+            string board = Board.Fresh();
+
+            Program.openValve();
+            Assert.Equal("0", Board.Text(board, "pin101"));
+        }
     }
 }
