@@ -103,12 +103,11 @@ namespace Microsoft.SPOT.Hardware
         public class Configuration
         {
             public readonly ushort Address;
-            public readonly int ClockRateKhz;
 
+            // The clock rate has no meaning on the stand-in bus.
             public Configuration(ushort address, int clockRateKhz)
             {
                 Address = address;
-                ClockRateKhz = clockRateKhz;
             }
         }
 
