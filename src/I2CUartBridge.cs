@@ -233,17 +233,18 @@ namespace NXP752
 
             xActions[0] = I2CDevice.CreateWriteTransaction(RegNum);
             // The read reuses RegNum as its receive buffer. The returned value is the byte read
-            // back, or the shifted register number if both tries fail.
+            // back, or 0 if both tries fail.
             xActions[1] = I2CDevice.CreateReadTransaction(RegNum);
 
             if (MyI2C.Execute(xActions, 1000) == 0) //1000ms timeout
             {
                 Debug.Print("RegRead:  Write Fail 1: " + RegNum[0]);
-                // Retried once. A second failure is only logged, so the caller cannot tell it
-                // apart from a real register value.
+                // Retried once. A second failure is logged and reads as 0, so FifoRead sees an
+                // empty FIFO.
                 if (MyI2C.Execute(xActions, 1000) == 0) //1000ms timeout
                 {
                     Debug.Print("RegRead:  Write Fail 2: " + RegNum[0]);
+                    RegNum[0] = 0;
                 }
             }
 

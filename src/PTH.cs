@@ -146,13 +146,16 @@ namespace NXP752
 
         /// <summary>
         /// Triggers one conversion, waits for it to finish, then reads three pressure bytes and two
-        /// temperature bytes one register at a time. Data fields stay NaN unless their final byte
-        /// read succeeds.
+        /// temperature bytes one register at a time. Data fields stay NaN unless all of their byte
+        /// reads succeed.
         /// </summary>
         static LPS331Data ReadLPS331()
         {
             Int32 pressureRaw = 0;
             Int16 temperatureRaw;
+            // Set when a lower byte read fails, so no value is built from the other bytes.
+            bool pressureByteFailed = false;
+            bool temperatureByteFailed = false;
             Program.g400I2C.Config = configP;
             LPS331Data data;
             data.pressure = Double.NaN;
@@ -196,6 +199,7 @@ namespace NXP752
                 sbTemp.Clear();
                 sbTemp.Append("ERROR: PTH I2C pressure IPXL transaction");
                 pressureRaw = 0;
+                pressureByteFailed = true;
             }
             else
             {
@@ -214,6 +218,7 @@ namespace NXP752
                 sbTemp.Clear();
                 sbTemp.Append("ERROR: PTH I2C pressure IPL transaction");
                 pressureRaw = 0;
+                pressureByteFailed = true;
             }
             else pressureRaw += ((Int32)(I2CReturnByte1[0])) << 8;
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
@@ -232,7 +237,7 @@ namespace NXP752
             {
                 pressureRaw += ((Int32)(I2CReturnByte1[0])) << 16;
                 // Example: a raw value of 4,096,000 gives 4,096,000 / 4096 = 1000.0.
-                data.pressure = ((double)pressureRaw) / 4096.0;
+                if (!pressureByteFailed) data.pressure = ((double)pressureRaw) / 4096.0;
             }
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
@@ -247,8 +252,9 @@ namespace NXP752
                 sbTemp.Clear();
                 sbTemp.Append("ERROR: PTH I2C tempL transaction");
                 temperatureRaw = 0;
+                temperatureByteFailed = true;
             }
-            temperatureRaw = I2CReturnByte1[0];
+            else temperatureRaw = I2CReturnByte1[0];
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
             // Get temperatureRawH
@@ -268,7 +274,7 @@ namespace NXP752
                 // gives a negative raw value.
                 temperatureRaw += (short)(((Int32)(I2CReturnByte1[0])) * 256);
                 // Example: raw 0 gives 42.5; raw -4800 gives 42.5 - 10 = 32.5.
-                data.temperature = 42.5 + ((double)temperatureRaw) / 480.0;
+                if (!temperatureByteFailed) data.temperature = 42.5 + ((double)temperatureRaw) / 480.0;
             }
             InternalPressureReadCount++;
             return (data);
