@@ -172,7 +172,7 @@ namespace NXP752
             {
                 for (int k = 0; k < nb; k++)
                 {
-                    RegisterNum[0] = (byte)RHR;
+                    RegisterNum[0] = RHR;
                     rtstr[j] = (byte)I2CUartBridge.RegRead(MyI2C, RegisterNum);
                     j++;
                     // Ends the inner pass once 256 bytes are stored. The outer loop can still
@@ -204,9 +204,8 @@ namespace NXP752
         {
             for (int i = 0; i < nb; i++)
             {
-                // Register 0x00 is used as the transmit holding register. Each byte costs one I2C
-                // write and is not throttled.
-                RegisterNum[0] = 0x00;
+                // Each byte costs one I2C write to THR and is not throttled.
+                RegisterNum[0] = THR;
                 RegisterValue[0] = sndstr[i];
                 I2CUartBridge.RegWrite(MyI2C, RegisterNum, RegisterValue);
             }
@@ -293,8 +292,8 @@ namespace NXP752
         /// <param name="MyI2C">device pointer for the I2C interface </param>
         public static void ClearIRQ(I2CDevice MyI2C)
         {
-            // Reading register 0x02 here is how ClearIRQ clears the interrupt.
-            RegisterNum[0] = 0x02;
+            // Reading ISR here is how ClearIRQ clears the interrupt.
+            RegisterNum[0] = ISR;
             I2CUartBridge.RegRead(MyI2C, RegisterNum);
         }
 
