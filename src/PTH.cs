@@ -123,8 +123,7 @@ namespace NXP752
             Program.g400I2C.Config = configP;
             // Set LPS331 Resolution
             byte[] ipSetActive = new byte[] { 0x20, 0x84 };
-            byte[] Reg = ipSetResolution;
-            if (Program.g400I2C.Execute(new[] { I2CDevice.CreateWriteTransaction(Reg) }, 1000) == 0)
+            if (Program.g400I2C.Execute(new[] { I2CDevice.CreateWriteTransaction(ipSetResolution) }, 1000) == 0)
             {
                 sbTemp.Clear();
                 sbTemp.Append("ERROR: PTH I2C set resolution transaction");
@@ -162,8 +161,8 @@ namespace NXP752
             data.temperature = Double.NaN;
 
             // Set LPS331 to one shot mode
-            byte[] ipSetActive = new byte[] { 0x21, 0x1 };
-            if (Program.g400I2C.Execute(new[] { I2CDevice.CreateWriteTransaction(ipSetActive) }, 1000) == 0)
+            byte[] ipSetOneShot = new byte[] { 0x21, 0x1 };
+            if (Program.g400I2C.Execute(new[] { I2CDevice.CreateWriteTransaction(ipSetOneShot) }, 1000) == 0)
             {
                 sbTemp.Clear();
                 sbTemp.Append("ERROR: PTH I2C set one shot transaction");
@@ -220,7 +219,7 @@ namespace NXP752
                 pressureRaw = 0;
                 pressureByteFailed = true;
             }
-            else pressureRaw += ((Int32)(I2CReturnByte1[0])) << 8;
+            else pressureRaw += I2CReturnByte1[0] << 8;
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
             // Get IPH
@@ -235,9 +234,9 @@ namespace NXP752
             }
             else
             {
-                pressureRaw += ((Int32)(I2CReturnByte1[0])) << 16;
+                pressureRaw += I2CReturnByte1[0] << 16;
                 // Example: a raw value of 4,096,000 gives 4,096,000 / 4096 = 1000.0.
-                if (!pressureByteFailed) data.pressure = ((double)pressureRaw) / 4096.0;
+                if (!pressureByteFailed) data.pressure = pressureRaw / 4096.0;
             }
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
@@ -272,9 +271,9 @@ namespace NXP752
             {
                 // The cast to short makes the 16-bit value signed, so a high byte of 0x80 or above
                 // gives a negative raw value.
-                temperatureRaw += (short)(((Int32)(I2CReturnByte1[0])) * 256);
+                temperatureRaw += (short)(I2CReturnByte1[0] * 256);
                 // Example: raw 0 gives 42.5; raw -4800 gives 42.5 - 10 = 32.5.
-                if (!temperatureByteFailed) data.temperature = 42.5 + ((double)temperatureRaw) / 480.0;
+                if (!temperatureByteFailed) data.temperature = 42.5 + temperatureRaw / 480.0;
             }
             InternalPressureReadCount++;
             return (data);
@@ -342,7 +341,7 @@ namespace NXP752
         /// </summary>
         static double ConvertMSBLSBToDouble(byte MSB, byte LSB)
         {
-            double value = (double)((double)MSB + ((double)LSB / 256.0)) * 256.0;
+            double value = (MSB + LSB / 256.0) * 256.0;
             return (value);
         }
 
