@@ -60,15 +60,15 @@ namespace NXP752
                 //the following line converts the unsigned value to a signed value by flipping the MSB, 
                 //this causes the ADC value (voltage) to be centered at the
                 //correct point
-                value = (int)(value ^ (long)0x80000000);
-                volts = (float)value;
+                value = (int)(value ^ 0x80000000);
+                volts = value;
                 //the voltage value is now a signed number between -2.147e9 and 2.146e9
                 //scale for 0-5V value
 
                 voltage = 2.5 + 5.0 * volts / (2.147483648E9);
                 // 0.1 V is position 0 and each volt is 250.1/4.8 units, so 2.5 V gives (2.4)*52.1
                 // = 125.05.
-                position = (voltage - 0.1) * (250.100 / 4.8000);
+                position = (voltage - 0.1) * (sensorLength / 4.8000);
 
                 return position;
             
