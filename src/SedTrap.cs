@@ -179,7 +179,6 @@ namespace NXP752
             int i = 0;
             int j = 0;
             int k = 0;
-            int stateFinished = -1;
 
             pwrOn();
             // Together with the 5 s wait inside pwrOn, the unit has about 10 s after power-up
@@ -240,7 +239,6 @@ namespace NXP752
             int i = 0;
             int j = 0;
             int k = 0;
-            int stateFinished = -1;
 
             pwrOn();
             Thread.Sleep(5000);
@@ -304,7 +302,6 @@ namespace NXP752
         {
             bool found = false;
             int i = 0;
-            int stateFinished = -1;
 
             pwrOn();
             Thread.Sleep(5000);
