@@ -10,7 +10,6 @@ namespace NXP752 {
     // To add or remove a member, edit your .ResX file then rerun ResGen
     // with the /str option, or rebuild your VS project.
     [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1822:MarkMembersAsStatic", Justification="Supporting property and method for resources; must be an instance member")]
-	// Inner class added to allow compilation in C#
 	internal class Resources {
         
         private static global::System.Resources.ResourceManager manager;
